@@ -21,13 +21,15 @@ namespace Witch.Tests
     public sealed class Level : IDisposable
     {
         public readonly List<string> Lines = new List<string>();
+        /// <summary>The game time of each line.</summary>
+        public readonly List<float> Times = new List<float>();
         public readonly string Folder = Directory.CreateTempSubdirectory("witch").FullName;
         public readonly Game Game;
 
         public Level(string settings = "")
         {
             WriteConfig(Folder, settings);
-            Engine.Shown += Lines.Add;
+            Engine.Shown += Collect;
             Game = new Game(Folder);
             UnityEngine.Random.InitState(1);
         }
@@ -39,6 +41,14 @@ namespace Witch.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath(folder)));
             File.WriteAllText(ConfigPath(folder), "[Witch]\n" + settings.Replace(";", "\n") + "\n");
         }
+
+        private void Collect(string line)
+        {
+            Lines.Add(line);
+            Times.Add(Time.time);
+        }
+
+        public float[] TimesOf(string text) => Lines.Select((l, i) => (l, i)).Where(x => x.l.Contains(text)).Select(x => Times[x.i]).ToArray();
 
         public void Do(params string[] commands)
         {
@@ -67,7 +77,7 @@ namespace Witch.Tests
 
         public void Dispose()
         {
-            Engine.Shown -= Lines.Add;
+            Engine.Shown -= Collect;
             Game.Dispose();
             new Harmony("com.garbebex.witch").UnpatchAll("com.garbebex.witch");
             Directory.Delete(Folder, true);
