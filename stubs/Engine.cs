@@ -177,9 +177,9 @@ namespace Stubs
                 foreach (Component c in go.components.ToArray())
                     if (!(c is Transform)) DestroyNow(c);
                 go.transform.SetParent(null, false);
+                objects.Remove(go);
                 go.transform.destroyed = true;
                 go.destroyed = true;
-                objects.Remove(go);
             }
             else if (target is Transform t)
             {
@@ -188,9 +188,9 @@ namespace Stubs
             else if (target is Component c)
             {
                 if (c is MonoBehaviour b && b.awoken) Send(b, "OnDestroy");
-                c.destroyed = true;
                 c.gameObject.components.Remove(c);
                 components.Remove(c);
+                c.destroyed = true;
             }
             else
             {

@@ -52,7 +52,6 @@ namespace Photon.Pun
     {
         public Player Sender;
         public PhotonView photonView;
-        public double SentServerTime;
     }
 
     public sealed class PhotonStream
@@ -114,7 +113,7 @@ namespace Photon.Pun
 
         internal void Execute(string methodName, object[] parameters, Player sender)
         {
-            var info = new PhotonMessageInfo { Sender = sender, photonView = this, SentServerTime = PhotonNetwork.Time };
+            var info = new PhotonMessageInfo { Sender = sender, photonView = this };
             foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
                 foreach (MethodInfo m in b.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 {
@@ -270,7 +269,7 @@ namespace Photon.Pun
                 IPunObservable[] observed = view.GetComponents<IPunObservable>();
                 if (observed.Length == 0) continue;
                 var stream = new PhotonStream(true, new List<object>());
-                var info = new PhotonMessageInfo { Sender = Master, photonView = view, SentServerTime = Time };
+                var info = new PhotonMessageInfo { Sender = Master, photonView = view };
                 foreach (IPunObservable o in observed) o.OnPhotonSerializeView(stream, info);
                 Send(Kind.Serialize, view.ViewID, stream.values.ToArray());
             }
@@ -298,7 +297,7 @@ namespace Photon.Pun
                 views[i].ViewID = firstId + i;
                 views[i].InstantiationData = data;
             }
-            var info = new PhotonMessageInfo { Sender = Master, photonView = views.FirstOrDefault(), SentServerTime = Time };
+            var info = new PhotonMessageInfo { Sender = Master, photonView = views.FirstOrDefault() };
             foreach (IPunInstantiateMagicCallback callback in go.GetComponentsInChildren<IPunInstantiateMagicCallback>(true))
                 callback.OnPhotonInstantiate(info);
             return go;
@@ -356,7 +355,7 @@ namespace Photon.Pun
                     var values = (object[])Wire.Read(_in);
                     if (view == null) break;
                     var stream = new PhotonStream(false, values.ToList());
-                    var info = new PhotonMessageInfo { Sender = other, photonView = view, SentServerTime = Time };
+                    var info = new PhotonMessageInfo { Sender = other, photonView = view };
                     foreach (IPunObservable o in view.GetComponents<IPunObservable>()) o.OnPhotonSerializeView(stream, info);
                     break;
                 case Kind.FrameStart:

@@ -209,13 +209,7 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying { get; private set; }
-
-        public void Play()
-        {
-            isPlaying = true;
-            Engine.Show($"particles {name} play at {transform.position}");
-        }
+        public void Play() => Engine.Show($"particles {name} play at {transform.position}");
     }
 
     public sealed class RuntimeAnimatorController : Object { }

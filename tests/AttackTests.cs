@@ -103,6 +103,20 @@ namespace Witch.Tests
         }
 
         [Fact]
+        public void FacingTimeout_GivesUpAfter2_5s_AndTriesAgainHalfASecondLater()
+        {
+            using Level level = Fight("PoisonChance = 0");
+            level.RunUntil("witch notices");
+            level.Get<EnemyBombThrower>("W").enabled = false;
+            level.Do("run 6");
+
+            float[] timeouts = level.TimesOf("面向超时");
+            Assert.Equal(2, timeouts.Length);
+            Assert.InRange(timeouts[1] - timeouts[0], 2.98f, 3.06f);
+            Assert.False(level.Has("sound 'witch throws'"));
+        }
+
+        [Fact]
         public void LandingCircleOff_ShowsNoCircle_ButThePotionStillFlies()
         {
             using Level level = Fight("PoisonChance = 0;ShowLandingCircle = false");

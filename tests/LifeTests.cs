@@ -111,6 +111,7 @@ namespace Witch.Tests
             Assert.InRange(steps.Length, 7, 11);
             Assert.All(steps.Zip(steps.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 0.34f, 0.52f));
             Assert.InRange(steps.Last(), 3f, 3.6f);
+            Assert.False(level.Has("witch notices"));
         }
 
         [Fact]
