@@ -31,7 +31,7 @@ namespace Example
                 string label = Describe(go, out string appears, out Vector3 at);
                 if (label == null) continue;
                 _shown[go] = (label, at);
-                if (label == "bat") bats.Add(go.transform.position);
+                if (label == "bat") bats.Add(at);
                 else Engine.Show(appears);
             }
             if (bats.Count > 0) Engine.Show($"{bats.Count} bat(s) fly out around {bats[0]}");
@@ -54,15 +54,10 @@ namespace Example
             {
                 if (go == null) continue;
                 Enemy enemy = go.GetComponent<EnemyParent>()?.Enemy;
-                if (enemy != null)
-                {
-                    Track(name + " health", $"{name} health {enemy.Health.healthCurrent}/{enemy.Health.health}");
-                    Track(name + " poison", enemy.GetComponent<WitchEnemyPoisonDebuff>() != null ? $"{name} is poisoned" : $"{name} is free of poison");
-                }
-                else if (go.GetComponent<PlayerAvatar>() != null)
-                {
-                    Track(name + " poison", go.GetComponent<WitchPoisonDebuff>() != null ? $"{name} is poisoned" : $"{name} is free of poison");
-                }
+                if (enemy != null) Track(name + " health", $"{name} health {enemy.Health.healthCurrent}/{enemy.Health.health}");
+                else if (go.GetComponent<PlayerAvatar>() == null) continue;
+                bool poisoned = enemy != null ? enemy.GetComponent<WitchEnemyPoisonDebuff>() != null : go.GetComponent<WitchPoisonDebuff>() != null;
+                Track(name + " poison", poisoned ? $"{name} is poisoned" : $"{name} is free of poison");
             }
         }
 

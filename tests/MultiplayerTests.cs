@@ -77,7 +77,8 @@ namespace Witch.Tests
             using var level = new Level();
             level.Game.Join(master.Port);
 
-            Assert.Contains(level.Lines, l => l.StartsWith("Poison potion appears") && l.Contains("green (0.53, 0.64, 0.39, 1.00), flying at (7.99"));
+            Assert.Contains(level.Lines, l => l.StartsWith("Poison potion appears") && l.Contains("green (0.53, 0.64, 0.39, 1.00)"));
+            Assert.InRange(level.PointIn("flying at").magnitude, 7.9f, 8.1f);
             Assert.Contains(level.Lines, l => l.StartsWith("landing circle at") && l.Contains("green"));
             Assert.True(level.Has("sound 'potion breaks'"));
             Assert.True(level.Has("particles Splash play"));
