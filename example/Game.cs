@@ -39,9 +39,7 @@ namespace Example
                     manager.AddComponent(type);
 
             Prefabs.Load();
-            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
-            floor.center = new Vector3(0f, -0.5f, 0f);
-            floor.size = new Vector3(200f, 1f, 200f);
+            Prefabs.Box(new GameObject("Floor"), new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
             new GameObject("GameDirector").AddComponent<GameDirector>();
             new GameObject("PostProcessing").AddComponent<PostProcessing>();
             _watcher = new Watcher(_named);
@@ -108,7 +106,7 @@ namespace Example
                 case "wall":
                     var wall = new GameObject(w[1]);
                     wall.transform.position = At(w, 2);
-                    wall.AddComponent<BoxCollider>().size = At(w, 5);
+                    Prefabs.Box(wall, Vector3.zero, At(w, 5));
                     _named[w[1]] = wall;
                     break;
                 case "move":

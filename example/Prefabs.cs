@@ -79,7 +79,7 @@ namespace Example
             return model;
         }
 
-        private static void Box(GameObject go, Vector3 center, Vector3 size)
+        internal static void Box(GameObject go, Vector3 center, Vector3 size)
         {
             var box = go.AddComponent<BoxCollider>();
             box.center = center;

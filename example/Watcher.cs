@@ -25,7 +25,7 @@ namespace Example
         internal void Frame()
         {
             var bats = new List<Vector3>();
-            foreach (GameObject go in Engine.Objects.ToArray())
+            foreach (GameObject go in Engine.Objects)
             {
                 if (!go.activeInHierarchy || _shown.ContainsKey(go)) continue;
                 string label = Describe(go, out string appears, out Vector3 at);

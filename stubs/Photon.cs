@@ -98,10 +98,7 @@ namespace Photon.Pun
 
         public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out PhotonView view) && view != null ? view : null;
 
-        private void OnDestroy()
-        {
-            if (_viewId != 0 && Views.TryGetValue(_viewId, out PhotonView v) && ReferenceEquals(v, this)) Views.Remove(_viewId);
-        }
+        private void OnDestroy() => ViewID = 0;
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
