@@ -20,6 +20,7 @@ namespace Witch
         private const int Segments = 48;
 
         private LineRenderer _line;
+        private Material _material;
         private float _lifetime;
         private float _elapsed;
         private Color _color;
@@ -55,7 +56,8 @@ namespace Witch
                 shader = Shader.Find("Unlit/Color");
             if (shader != null)
             {
-                _line.material = new Material(shader);
+                _material = new Material(shader);
+                _line.material = _material;
                 _line.material.color = color;
             }
 
@@ -92,6 +94,13 @@ namespace Witch
                 _line.startColor = c;
                 _line.endColor   = c;
             }
+        }
+
+        private void OnDestroy()
+        {
+            // The material was made for this ring alone, and Unity does not free it with the ring.
+            if (_material != null)
+                Destroy(_material);
         }
     }
 }
