@@ -39,6 +39,10 @@ namespace Witch
         /// windows add 0.15 s on top of it.
         /// </summary>
         private const float WarnDuration = 0.5f;
+        /// <summary>
+        /// Longest time the witch turns toward her target before she gives up the throw.
+        /// </summary>
+        private const float MaxAimTime = 2.5f;
         [SerializeField] private GameObject potionPrefab;
         [SerializeField] private Transform throwOrigin;
         [SerializeField] private GameObject healPotionPrefab;
@@ -460,12 +464,12 @@ namespace Witch
         {
             // BeginAiming sets the rotation target once here; the loop below only waits for the
             // body to turn, for at most 2.5 s.
-            BeginAiming(target, 2.5f);
+            BeginAiming(target, MaxAimTime);
 
             float waited = 0f;
             // The target is checked each frame, so a target that dies, leaves combat states or
             // becomes blocked from view cancels the throw at once.
-            while (waited < 2.5f && !IsFacingTarget(target))
+            while (waited < MaxAimTime && !IsFacingTarget(target))
             {
                 if (!IsThrowTargetValid(target))
                 {
@@ -479,7 +483,7 @@ namespace Witch
             // 超时后朝向依然没摆正就放弃本次投掷，稍后重试。
             if (!IsFacingTarget(target))
             {
-                Plugin.Log?.LogInfo($"[Witch] 面向超时（{2.5f}s 内没转过来），放弃本次投掷");
+                Plugin.Log?.LogInfo($"[Witch] 面向超时（{MaxAimTime}s 内没转过来），放弃本次投掷");
                 EndAiming();
                 // After a facing timeout the next attempt comes 0.5 s later instead of after a
                 // full AttackCooldown.
@@ -500,11 +504,10 @@ namespace Witch
                 : WitchPotionProjectile.PotionType.Damage;
 
             // 先显示落点圈，等 WarnDuration 秒让玩家看清落点，再扔出去。
-            float warn = WarnDuration;
             // Both the aim window and the freeze are extended to 0.65 s from now, covering the 0.5
             // s warning plus 0.15 s after the release.
-            _aimingUntil = Time.time + warn + 0.15f;
-            FreezeForThrow(warn + 0.15f);
+            _aimingUntil = Time.time + WarnDuration + 0.15f;
+            FreezeForThrow(WarnDuration + 0.15f);
 
             // The start point, velocity and landing spot are fixed here, before the warning, so
             // the potion follows exactly the arc the circle marks even if the player moves during
@@ -522,7 +525,7 @@ namespace Witch
 
             // A coroutine stopped here leaves the witch frozen only until _windupUntil runs out,
             // because FreezeForThrow gave the NavMeshAgent stop a fixed duration.
-            yield return new WaitForSeconds(warn);
+            yield return new WaitForSeconds(WarnDuration);
 
             if (!IsThrowTargetValid(target))
             {
@@ -771,15 +774,13 @@ namespace Witch
             {
                 Vector3 next = p;
                 v.y += gravity * step;
-                Vector3 stepDelta = v * step;
-                next += stepDelta;
+                next += v * step;
 
                 Vector3 segment = next - p;
                 float segmentDist = segment.magnitude;
                 if (segmentDist > 0.001f)
                 {
-                    Vector3 segmentDir = segment.normalized;
-                    if (Physics.Raycast(p, segmentDir, segmentDist, mask))
+                    if (Physics.Raycast(p, segment.normalized, segmentDist, mask))
                     {
                         // The returned point is the segment start, so the marked spot sits up to
                         // one step, or |v|·0.04 m, short of the real hit.
@@ -1053,8 +1054,6 @@ namespace Witch
         {
             if (batSwarmPrefab == null) return;
 
-            Quaternion rot = Quaternion.identity;
-
             for (int i = 0; i < batSwarmCount; i++)
             {
                 // Each bat gets a random yaw, a horizontal speed between batSpeedMin and
@@ -1062,11 +1061,11 @@ namespace Witch
                 // the center.
                 Vector3 dir = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward;
                 Vector3 vel = dir * Random.Range(batSpeedMin, batSpeedMax) + Vector3.up * Random.Range(0.3f, 0.9f);
-                Vector3 spawnOffset = position + Random.insideUnitSphere * 0.35f;
+                Vector3 spawnPosition = position + Random.insideUnitSphere * 0.35f;
 
                 // Bats are plain local instances, not network objects, so each client owns and
                 // destroys only its own.
-                GameObject batObj = Object.Instantiate(batSwarmPrefab, spawnOffset, rot);
+                GameObject batObj = Object.Instantiate(batSwarmPrefab, spawnPosition, Quaternion.identity);
                 var bat = batObj.GetComponent<WitchBat>() ?? batObj.GetComponentInChildren<WitchBat>();
                 if (bat != null)
                 {
