@@ -19,7 +19,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Rendering;
 
 namespace Witch
 {
@@ -194,9 +193,9 @@ namespace Witch
             {
                 var posField = typeof(PhotonTransformView).GetField("m_PositionModel", BindingFlags.Instance | BindingFlags.NonPublic);
                 var rotField = typeof(PhotonTransformView).GetField("m_RotationModel", BindingFlags.Instance | BindingFlags.NonPublic);
-                var pm = posField != null ? posField.GetValue(ptv) : null;
-                var rm = rotField != null ? rotField.GetValue(ptv) : null;
-                Plugin.Log?.LogWarning($"[Witch] PTV on '{ptv.gameObject.name}': positionModel={pm != null}, rotationModel={rm != null}, photonView={ptv.photonView != null}, isMine={ptv.photonView != null && ptv.photonView.IsMine}");
+                var positionModel = posField != null ? posField.GetValue(ptv) : null;
+                var rotationModel = rotField != null ? rotField.GetValue(ptv) : null;
+                Plugin.Log?.LogWarning($"[Witch] PTV on '{ptv.gameObject.name}': positionModel={positionModel != null}, rotationModel={rotationModel != null}, photonView={ptv.photonView != null}, isMine={ptv.photonView != null && ptv.photonView.IsMine}");
             }
 
             // Both refs can be null, and ThrowPotion and TryDropHealthPack then fall back to a

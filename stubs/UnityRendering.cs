@@ -222,9 +222,3 @@ namespace UnityEngine
         public void Update(float deltaTime) => time += deltaTime;
     }
 }
-
-namespace UnityEngine.Rendering
-{
-    /// <summary>The plug-in imports this namespace; nothing in it is called.</summary>
-    public enum ShadowCastingMode { Off, On }
-}
